@@ -1,24 +1,18 @@
-// The host's part: loads the plug-in as the loader does, then runs frames.
+// The example: a paved road that runs north and bends east, a rock at one side of it before the
+// bend, and the local player autorunning along it.
 using System;
-using System.Linq;
-using System.Reflection;
-using BepInEx;
 using UnityEngine;
 
-GameObject plugin = null;
-foreach (Type type in Assembly.Load("AutoFollowPath").GetTypes())
-{
-    BepInPlugin info = type.GetCustomAttribute<BepInPlugin>();
-    if (info != null && type.IsSubclassOf(typeof(BaseUnityPlugin)))
-    {
-        plugin = new GameObject(info.Name);
-        plugin.AddComponent(type);
-    }
-}
+using Host host = new Host();
+host.RoadWithBend();
+host.player.m_autoRun = true;
 
-for (int frame = 0; frame < 100; frame++)
+Console.WriteLine("On foot: position and direction at each update");
+for (int frame = 0; frame < 700; frame++)
 {
-    Time.frameCount = frame;
-    Time.deltaTime = 0.02f;
-    plugin.SendMessage("Update");
+    host.Frame();
+    if (frame % 10 == 0)
+    {
+        Console.WriteLine($"  {host.player.transform.position} heading {host.player.m_moveDir}");
+    }
 }

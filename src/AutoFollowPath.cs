@@ -271,10 +271,10 @@ namespace AutoFollowPath
                 return true;
             }
 
-            // If the downward ray lands below the horizontal hit point (or there was no horizontal
-            // hit, so cHit.point is zero), the ray's start is used as the landing height instead,
-            // which makes the step read as a climb of CollissionHeightIncrease.
-            if(hit2.point.y < cHit.point.y)
+            // If the downward ray lands below the horizontal hit point, the ray's start is used as
+            // the landing height instead, which makes the step read as a climb of
+            // CollissionHeightIncrease.
+            if(hit && hit2.point.y < cHit.point.y)
             {
                 hit2.point = verticalSource;
             }
@@ -362,9 +362,7 @@ namespace AutoFollowPath
             
            
             float currentPathWeight = 0;
-            // Always 1 because normalSteps equals PathPoints; kept as a scale that the
-            // near-collision check multiplies.
-            float pointDist = (float)PathPointsConfig.Value / normalSteps;
+            float pointDist = (float)MaxDistanceConfig.Value / normalSteps;
             Vector3 lastPosition = startPoint;
 
             float lastTargetHeight = startPoint.y;
@@ -661,17 +659,15 @@ namespace AutoFollowPath
 
             if (leftWeight <= 1 && rightWeight > 1)
             {
-                // The correction is added to the fan angle and applied to a direction that already
-                // contains it, so the total turn from direction is angle plus the correction.
-                return CalcDirection(direction, angle + NearCollissionCorrectionAngleConfig.Value);
+                return CalcDirection(direction, NearCollissionCorrectionAngleConfig.Value);
             }
             else if (rightWeight <= 1 && leftWeight > 1)
             {
-                return CalcDirection(direction, angle - NearCollissionCorrectionAngleConfig.Value);
+                return CalcDirection(direction, -NearCollissionCorrectionAngleConfig.Value);
             }
             else if (rightWeight <= 1 && leftWeight <= 1)
             {
-                return CalcDirection(direction, angle - 180);
+                return CalcDirection(direction, -180);
             }
 
             
@@ -907,9 +903,7 @@ namespace AutoFollowPath
                 if (Player.m_localPlayer != null && !Player.m_localPlayer.IsDebugFlying() && (Player.m_localPlayer.m_autoRun || IsRiding()))
                 {
                     
-                    // Counts down by the fixed timestep although this runs in Update, so the real
-                    // interval depends on frame rate, not exactly UpdateMillis.
-                    m_updateTimer -= Time.fixedDeltaTime;
+                    m_updateTimer -= Time.deltaTime;
 
 
 

@@ -107,16 +107,18 @@ public class Heightmap : MonoBehaviour
 
     public Color GetPaintMask(int x, int y) => PaintMask[y * m_width + x];
 
-    // The host's brush: paints the cells from the one that holds min to the one that holds max (x, z).
+    // The host's brush: paints each vertex whose cell's centre lies between min and max (x, z).
     public void Paint(Vector3 min, Vector3 max, Color color)
     {
-        WorldToVertex(min, out int x0, out int y0);
-        WorldToVertex(max, out int x1, out int y1);
-        for (int y = y0; y <= y1; y++)
+        for (int y = 0; y < m_width; y++)
         {
-            for (int x = x0; x <= x1; x++)
+            for (int x = 0; x < m_width; x++)
             {
-                PaintMask[y * m_width + x] = color;
+                Vector3 centre = transform.position + new Vector3((x + 0.5f) * m_scale - Half, 0, (y + 0.5f) * m_scale - Half);
+                if (centre.x >= min.x && centre.x <= max.x && centre.z >= min.z && centre.z <= max.z)
+                {
+                    PaintMask[y * m_width + x] = color;
+                }
             }
         }
     }

@@ -114,7 +114,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         // Counted by the host, one a frame; Input.GetKeyDown is true only in the frame of a press.
         public static int frameCount { get; set; }
     }
