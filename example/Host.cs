@@ -63,13 +63,14 @@ public class Host : IDisposable
         Box("rock", "static_solid", new Vector3(-1.5f, 1, 12), new Vector3(4, 2, 2));
     }
 
-    // One frame of Time.deltaTime: Update on the plug-in and the player, then the player, or the
-    // mount it rides, moves along its direction at a running pace and turns to face it.
+    // One frame of Time.deltaTime: Update on the plug-in and the player, the player's controls (the
+    // host's own never run), then the player, or the mount it rides, moves along its direction at a
+    // running pace and turns to face it. A key pressed before the call is down in this frame.
     public void Frame()
     {
-        Time.frameCount++;
         plugin.SendMessage("Update");
         player.gameObject.SendMessage("Update");
+        player.SetControls(player.m_moveDir, false);
         if (player.m_doodadController is Sadle sadle)
         {
             Move(sadle.m_character.transform, sadle.m_controlDir * sadle.m_character.GetRunSpeedFactor());
@@ -79,6 +80,7 @@ public class Host : IDisposable
         {
             Move(player.transform, player.m_moveDir);
         }
+        Time.frameCount++;
     }
 
     private static void Move(Transform transform, Vector3 direction)

@@ -1,5 +1,5 @@
 // The example: a paved road that runs north and bends east, a rock at one side of it before the
-// bend, and the local player autorunning along it.
+// bend, and the local player autorunning along it; then the sprint key, held within stamina.
 using System;
 using UnityEngine;
 
@@ -15,4 +15,13 @@ for (int frame = 0; frame < 700; frame++)
     {
         Console.WriteLine($"  {host.player.transform.position} heading {host.player.m_moveDir}");
     }
+}
+
+Console.WriteLine("Sprint: LeftShift pressed, then stamina falls and refills");
+Input.PressKey(KeyCode.LeftShift);
+foreach (float stamina in new[] { 100f, 60f, 30f, 50f, 90f, 100f })
+{
+    host.player.m_stamina = stamina;
+    host.Frame();
+    Console.WriteLine($"  stamina {stamina,3}: {(host.player.m_run ? "runs" : "does not run")}");
 }
