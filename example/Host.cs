@@ -50,6 +50,28 @@ public class Host : IDisposable
         return box;
     }
 
+    // A mount standing at position: a Character with a body on layer character, and a Sadle on a
+    // child, ridden by user (0 for nobody).
+    public static Sadle Mount(Vector3 position, long user)
+    {
+        GameObject mount = new GameObject("mount") { layer = LayerMask.NameToLayer("character") };
+        mount.transform.position = position;
+        BoxCollider body = mount.AddComponent<BoxCollider>();
+        body.center = new Vector3(0, 1, 0);
+        body.size = new Vector3(1, 2, 2);
+        Sadle sadle = new GameObject("saddle").AddComponent<Sadle>();
+        sadle.transform.parent = mount.transform;
+        sadle.m_character = mount.AddComponent<Character>();
+        sadle.m_user = user;
+        return sadle;
+    }
+
+    public void Ride(Sadle sadle)
+    {
+        player.m_doodadController = sadle;
+        player.transform.position = sadle.m_character.transform.position;
+    }
+
     public void Road(float minX, float minZ, float maxX, float maxZ, Color paint)
     {
         heightmap.Paint(new Vector3(minX, 0, minZ), new Vector3(maxX, 0, maxZ), paint);
