@@ -9,24 +9,17 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
-        public BepInPlugin(string guid, string name, string version)
-        {
-            GUID = guid;
-            Name = name;
-            Version = version;
-        }
+        public BepInPlugin(string guid, string name, string version) => Name = name;
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-
-        public BepInDependency(string dependencyGUID) => DependencyGUID = dependencyGUID;
+        public BepInDependency(string dependencyGUID)
+        {
+        }
     }
 
     public class BaseUnityPlugin : MonoBehaviour
@@ -48,7 +41,7 @@ namespace BepInEx.Configuration
         {
             if (!entries.TryGetValue((section, key), out object entry))
             {
-                entries[(section, key)] = entry = new ConfigEntry<T> { Value = defaultValue, Description = configDescription };
+                entries[(section, key)] = entry = new ConfigEntry<T> { Value = defaultValue };
             }
             return (ConfigEntry<T>)entry;
         }
@@ -57,20 +50,12 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public ConfigDescription Description { get; init; }
     }
 
     public class ConfigDescription
     {
-        public string Description { get; }
-        public object AcceptableValues { get; }
-        public object[] Tags { get; }
-
         public ConfigDescription(string description, object acceptableValues = null, params object[] tags)
         {
-            Description = description;
-            AcceptableValues = acceptableValues;
-            Tags = tags;
         }
     }
 

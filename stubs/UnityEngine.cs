@@ -102,7 +102,6 @@ namespace UnityEngine
         public static Color magenta => new Color(1, 0, 1);
         public static Color blue => new Color(0, 0, 1);
         public static Color yellow => new Color(1, 0.92f, 0.016f);
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public static class Mathf
@@ -120,7 +119,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         LeftShift,
     }
 
@@ -195,7 +193,6 @@ namespace UnityEngine
         {
             Component c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             c.Send("Awake");
             return c;
@@ -382,6 +379,5 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 }
