@@ -27,7 +27,7 @@ public class Host : IDisposable
 
     // As the loader: each BaseUnityPlugin with [BepInPlugin] in the plug-in's assembly is added to a
     // new GameObject, which runs its Awake.
-    public static GameObject LoadPlugins()
+    private static GameObject LoadPlugins()
     {
         GameObject plugin = null;
         foreach (Type type in Assembly.Load("AutoFollowPath").GetTypes())
