@@ -85,13 +85,16 @@ public class Host : IDisposable
         Box("rock", "static_solid", new Vector3(-1.5f, 1, 12), new Vector3(4, 2, 2));
     }
 
-    // One frame of Time.deltaTime: Update on the plug-in and the player, the player's controls (the
-    // host's own never run), then the player, or the mount it rides, moves along its direction at a
+    // One frame of Time.deltaTime: Update on the plug-in and on every player, the local player's
+    // controls (the host's own never run), then the player, or the mount it rides, moves along its direction at a
     // running pace and turns to face it. A key pressed before the call is down in this frame.
     public void Frame()
     {
         plugin.SendMessage("Update");
-        player.gameObject.SendMessage("Update");
+        foreach (Player each in UnityEngine.Object.FindObjectsOfType<Player>())
+        {
+            each.gameObject.SendMessage("Update");
+        }
         player.SetControls(player.m_moveDir, false);
         if (player.m_doodadController is Sadle sadle)
         {

@@ -885,7 +885,8 @@ namespace AutoFollowPath
                 // destroyed first.
                 foreach (LineRenderer line in lineRendrerList)
                 {
-                    GameObject.Destroy(line);
+                    GameObject.Destroy(line.material);
+                    GameObject.Destroy(line.gameObject);
                 }
                 foreach (GameObject textObj in textList)
                 {
@@ -955,7 +956,7 @@ namespace AutoFollowPath
         {
             static void Prefix(Player __instance)
             {
-                if (AutoSprintShortcut.Value.IsDown() || ZInput.GetButtonDown(AutoSprintButtonConfig.Name))
+                if (__instance == Player.m_localPlayer && (AutoSprintShortcut.Value.IsDown() || ZInput.GetButtonDown(AutoSprintButtonConfig.Name)))
                 {
                     if (GlobalSprintToggleConfig.Value || __instance.m_autoRun)
                     {

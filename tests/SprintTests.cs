@@ -42,12 +42,17 @@ namespace AutoFollowPath.Tests
         }
 
         [Theory]
-        [InlineData(false, false)]
-        [InlineData(true, true)]
-        public void SprintKeyWithoutAutorunNeedsGlobalSprintToggle(bool global, bool runs)
+        [InlineData(false, 0, false)]
+        [InlineData(true, 0, true)]
+        [InlineData(true, 1, true)]
+        public void SprintKeyWithoutAutorunNeedsGlobalSprintToggle(bool global, int otherPlayers, bool runs)
         {
             host.player.m_autoRun = false;
             Plugin.GlobalSprintToggleConfig.Value = global;
+            for (int i = 0; i < otherPlayers; i++)
+            {
+                new GameObject("other player").AddComponent<Player>();
+            }
 
             Assert.Equal(runs, Runs(100, pressSprint: true));
         }

@@ -28,6 +28,7 @@ namespace AutoFollowPath.Tests
             LineRenderer[] next = Object.FindObjectsOfType<LineRenderer>();
             Assert.NotEmpty(next);
             Assert.Empty(drawn.Intersect(next));
+            Assert.Equal(next.Length, Object.FindObjectsOfType<GameObject>().Count(go => go.name == "Line"));
         }
     }
 }
