@@ -86,8 +86,9 @@ public class Host : IDisposable
     }
 
     // One frame of Time.deltaTime: Update on the plug-in and on every player, the local player's
-    // controls (the host's own never run), then the player, or the mount it rides, moves along its direction at a
-    // running pace and turns to face it. A key pressed before the call is down in this frame.
+    // controls (the host's own never run), then the player, or the mount it rides, moves along its
+    // direction at a running pace and turns to face it. A key pressed before the call is down in
+    // this frame.
     public void Frame()
     {
         plugin.SendMessage("Update");
