@@ -90,7 +90,7 @@ namespace AutoFollowPath
         private float m_updateTimer = 0;
 
         private static SortedList<float, SortedList<int, DebugObject>> rayCasts = new SortedList<float, SortedList<int, DebugObject>>();
-        private static List<LineRenderer> lineRendrerList = new List<LineRenderer>();
+        private static List<LineRenderer> lineRendererList = new List<LineRenderer>();
         private static List<GameObject> textList = new List<GameObject>();
         private static Character m_mount = null;
         private static int m_fellowRiderCount = 0;
@@ -260,7 +260,7 @@ namespace AutoFollowPath
                 lr.useWorldSpace = true;
                 lr.SetPosition(0, verticalSource);
                 lr.SetPosition(1, verticalSource + (Vector3.down * CollissionRayLengthDownConfig.Value));
-                lineRendrerList.Add(lr);
+                lineRendererList.Add(lr);
             }
             // Nothing within CollissionRayLengthDown below means a drop or gap; the debug target
             // is lowered to show the ray's end.
@@ -389,8 +389,8 @@ namespace AutoFollowPath
                 dobj.weight = 0;
                 dobj.targetHeight = lastTargetHeight;
                 
-                bool break2 = CollissionDetected(targetPosition, lastHeight, lastTargetHeight, lastPosition, direction, pointDist, out float stepHeightDiff, dobj, noPathCheck);
-                if (break2)
+                bool blocked = CollissionDetected(targetPosition, lastHeight, lastTargetHeight, lastPosition, direction, pointDist, out float stepHeightDiff, dobj, noPathCheck);
+                if (blocked)
                 {
                     
                     if (VisualDebugConfig.Value)
@@ -439,20 +439,20 @@ namespace AutoFollowPath
         }
 
 
-        private static bool IsRiding(IDoodadController dobj = null)
+        private static bool IsRiding(IDoodadController controller = null)
         {
             
 
-            if(dobj == null)
+            if(controller == null)
             {
-                dobj = Player.m_localPlayer.m_doodadController;
+                controller = Player.m_localPlayer.m_doodadController;
             }
-            if(dobj == null)
+            if(controller == null)
             {
                 return false;
             }
 
-            if (dobj is Sadle)
+            if (controller is Sadle)
             {
                 return true;
             }
@@ -848,7 +848,7 @@ namespace AutoFollowPath
                     lr.SetPosition(0, dir);
                     lr.SetPosition(1, targetPoint);
                     dir = targetPoint;
-                    lineRendrerList.Add(lr);
+                    lineRendererList.Add(lr);
                 }
             }
         }
@@ -883,7 +883,7 @@ namespace AutoFollowPath
             {
                 // Debug lines are rebuilt every frame, so the previous frame's objects are
                 // destroyed first.
-                foreach (LineRenderer line in lineRendrerList)
+                foreach (LineRenderer line in lineRendererList)
                 {
                     GameObject.Destroy(line.material);
                     GameObject.Destroy(line.gameObject);
@@ -893,7 +893,7 @@ namespace AutoFollowPath
                     GameObject.Destroy(textObj);
                 }
 
-                lineRendrerList.Clear();
+                lineRendererList.Clear();
                 textList.Clear();
 
                 if (Player.m_localPlayer != null && VisualDebugConfig.Value)
