@@ -308,8 +308,7 @@ namespace AutoFollowPath
             // as road; anything else must be part of a built Piece to be walkable.
             if (hit2.collider.gameObject.layer == 11)
             {
-                Heightmap heightMap;
-                Color hitColor = GetHitColor(targetPosition, out heightMap);
+                Color hitColor = GetHitColor(targetPosition, out _);
   
                 dobj.targetColor = hitColor;
 
